@@ -36,8 +36,9 @@ sealed class Bridge : IDisposable
             start.Environment["FT245RL_PINS"] = PinsFile;
         }
         process = new Process { StartInfo = start };
-        process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-        process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+        DataReceivedEventHandler keep = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+        process.OutputDataReceived += keep;
+        process.ErrorDataReceived += keep;
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
@@ -98,7 +99,8 @@ sealed class Bridge : IDisposable
 
     public void Dispose()
     {
-        try { if (!process.HasExited) process.Kill(true); process.WaitForExit((int)Bound.TotalMilliseconds); } catch (InvalidOperationException) {}
+        if (!process.HasExited) process.Kill(true);
+        process.WaitForExit((int)Bound.TotalMilliseconds);
         process.Dispose();
         Http.Dispose();
         File.Delete(PinsFile);
