@@ -125,6 +125,7 @@ class Program
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
         } catch (SocketException ex) {
+            running = false; pollThread.Join();
             FT_Close(ftHandle);
             FatalError("ポート " + port + " が使用中です (" + ex.Message + ")", "他のブリッジが動いていないか確認してください。");
             return 5;
@@ -276,10 +277,10 @@ class Program
                     Thread.Sleep(15000);
                     try {
                         byte[] ka = Encoding.UTF8.GetBytes(": keepalive\n\n");
-                        stream.Write(ka, 0, ka.Length);
-                        stream.Flush();
+                        lock (clientsLock) { stream.Write(ka, 0, ka.Length); stream.Flush(); }
                     } catch { c.Closed = true; }
                 }
+                client.Close();
                 Console.WriteLine("[info] SSE client disconnected");
                 return;
             }
