@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -42,7 +43,6 @@ sealed class Bridge : IDisposable
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        process.StandardInput.Close();
     }
 
     public string Output { get { lock (output) return output.ToString(); } }
@@ -58,21 +58,29 @@ sealed class Bridge : IDisposable
 
     public Uri Url(string path) { return new Uri("http://127.0.0.1:" + Port + path); }
 
-    // Waits for the program to end on its own and returns its exit code.
+    // Closes the program's input, as Enter at an error's prompt does, waits for the program to end
+    // and returns its exit code.
     public int Exit()
     {
+        process.StandardInput.Close();
         if (!process.WaitForExit((int)Bound.TotalMilliseconds)) throw new TimeoutException("the bridge did not exit\n" + Output);
         process.WaitForExit();
         return process.ExitCode;
     }
 
-    public void WaitForOutput(string text)
+    public void WaitForOutput(string text, int seconds = 10)
     {
-        var deadline = DateTime.UtcNow + Bound;
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(seconds);
         while (!Output.Contains(text)) {
             if (DateTime.UtcNow > deadline) throw new TimeoutException("no \"" + text + "\" in\n" + Output);
             Thread.Sleep(20);
         }
+    }
+
+    // The sockets the program holds open.
+    public int Sockets()
+    {
+        return Directory.GetFiles("/proc/" + process.Id + "/fd").Count(fd => (new FileInfo(fd).LinkTarget ?? "").StartsWith("socket:"));
     }
 
     // Sends a request, retrying while the server is not up yet.

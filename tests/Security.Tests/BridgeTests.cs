@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -37,6 +38,24 @@ public class BridgeTests
     }
 
     [Fact]
+    public async Task ADisconnectedSignalsClientGivesBackItsSocket()
+    {
+        using var bridge = new Bridge("0x5A");
+        await bridge.GetUntil("/health", "\"lastPin\":90");
+        int open;
+        using (var sse = new TcpClient()) {
+            sse.Connect(IPAddress.Loopback, bridge.Port);
+            sse.LingerState = new LingerOption(true, 0);
+            sse.GetStream().Write(Encoding.ASCII.GetBytes("GET /signals HTTP/1.1\r\n\r\n"));
+            bridge.WaitForOutput("SSE client connected");
+            open = bridge.Sockets();
+        }
+        // The next keep-alive, 15 s after the connection, finds the client gone.
+        bridge.WaitForOutput("SSE client disconnected", 20);
+        Assert.Equal(open - 1, bridge.Sockets());
+    }
+
+    [Fact]
     public async Task OptionsAnswersThePreflightAndUnknownPathsAreNotFound()
     {
         using var bridge = new Bridge("0x5A");
@@ -65,7 +84,11 @@ public class BridgeTests
         held.Start();
         try {
             using var bridge = new Bridge("0x5A", ((IPEndPoint)held.LocalEndpoint).Port);
+            // While the error waits for Enter, the poll thread must not read the closed device.
+            bridge.WaitForOutput("Enter");
+            Thread.Sleep(500);
             Assert.Equal(5, bridge.Exit());
+            Assert.DoesNotContain("[warn]", bridge.Output);
             Assert.Contains("[error] ポート " + bridge.Port, bridge.Output);
         } finally { held.Stop(); }
     }
