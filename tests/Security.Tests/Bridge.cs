@@ -68,9 +68,9 @@ sealed class Bridge : IDisposable
         return process.ExitCode;
     }
 
-    public void WaitForOutput(string text, int seconds = 10)
+    public void WaitForOutput(string text, TimeSpan? bound = null)
     {
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(seconds);
+        var deadline = DateTime.UtcNow + (bound ?? Bound);
         while (!Output.Contains(text)) {
             if (DateTime.UtcNow > deadline) throw new TimeoutException("no \"" + text + "\" in\n" + Output);
             Thread.Sleep(20);

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -51,7 +52,7 @@ public class BridgeTests
             open = bridge.Sockets();
         }
         // The next keep-alive, 15 s after the connection, finds the client gone.
-        bridge.WaitForOutput("SSE client disconnected", 20);
+        bridge.WaitForOutput("SSE client disconnected", TimeSpan.FromSeconds(20));
         Assert.Equal(open - 1, bridge.Sockets());
     }
 
